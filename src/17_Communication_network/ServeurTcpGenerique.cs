@@ -138,7 +138,7 @@ namespace Chap9 {
             while (!quitTroubleShoot) {
                 // message d'échange 
                 Console.Write("user : ");
-                string instruction = Console.ReadLine().ToLower();
+                string instruction = Console.ReadLine();
                 // analyse de la commande
                 Match matchCommande = regexCommande.Match(instruction);
                 if (!matchCommande.Success) {
@@ -148,7 +148,7 @@ namespace Chap9 {
                 }
 
                 // selon la commande
-                switch (matchCommande.Groups[0].Value) {
+                switch (matchCommande.Groups[1].Value.ToLower()) {
                     // Quitter l'application
                     case "quit":
                         Quit(collection);
