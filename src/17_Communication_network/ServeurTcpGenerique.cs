@@ -57,10 +57,26 @@ namespace Chap9 {
                     // le port
                     Regex regexAdresse = new Regex(@"^(\S+?)\:(\S+?)$");
                     Match matchAdresse = regexAdresse.Match(nomClient);
-                    IPHostEntry hoteEntre = Dns.GetHostEntry(matchAdresse.Groups[1].Value);
-                    nomClient = string.Format("{0}-{1}", hoteEntre.HostName, matchAdresse.Groups[2].Value);
+                    string hote = matchAdresse.Groups[1].Value;
+                    try {
+                        IPHostEntry hoteEntre = Dns.GetHostEntry(matchAdresse.Groups[1].Value);
+                        hote = hoteEntre.HostName;
+                    }
+                    catch (SocketException) {
+                        // une adresse sans nom garde son adresse
+                    }
+                    nomClient = string.Format("{0}-{1}", hote, matchAdresse.Groups[2].Value);
                     // ce nom va servir à créer un fichier de log propre à ce client                    
-                    StreamWriter logger = new StreamWriter(nomClient + ".txt");
+                    StreamWriter logger;
+                    try {
+                        logger = new StreamWriter(nomClient + ".txt");
+                    }
+                    catch (Exception e) {
+                        // sans fichier de log ce client est refusé, le serveur attend le suivant
+                        Console.WriteLine("server : l'erreur suivante s'est produite : {0}", e.Message);
+                        client.Close();
+                        continue;
+                    }
                     // écriture auto dans le fichier
                     logger.AutoFlush = true;
                     // flux de sortie pour le client (utilisation de GetStream pour exploiter plus tard write et 
@@ -90,6 +106,7 @@ namespace Chap9 {
             }
             catch (Exception e) {
                 Console.WriteLine("server : l'erreur suivante s'est produite : {0}", e.Message);
+                Environment.ExitCode = 3;
                 return;
             }
             // bloc finally
@@ -138,7 +155,8 @@ namespace Chap9 {
             while (!quitTroubleShoot) {
                 // message d'échange 
                 Console.Write("user : ");
-                string instruction = Console.ReadLine();
+                // fin de l'entrée (Ctrl-D) : comme quit
+                string instruction = Console.ReadLine() ?? "quit";
                 // analyse de la commande
                 Match matchCommande = regexCommande.Match(instruction);
                 if (!matchCommande.Success) {
@@ -189,7 +207,7 @@ namespace Chap9 {
             }
             // mettre fin au serveur
             Console.WriteLine("server : fin du service");
-            Environment.Exit(0);
+            Environment.Exit(Environment.ExitCode);
         }
 
         // pour la commande d'envoi d'un message

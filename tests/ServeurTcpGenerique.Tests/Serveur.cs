@@ -79,8 +79,8 @@ namespace Chap9.Tests {
         }
 
         // connecte le client suivant et rend le nom sous lequel le serveur l'annonce (Client N-nom connecté...)
-        public (TcpClient client, string nom) Connecter() {
-            var client = new TcpClient();
+        public (TcpClient client, string nom) Connecter(IPEndPoint local = null) {
+            var client = local == null ? new TcpClient() : new TcpClient(local);
             clients.Add(client);
             client.ReceiveTimeout = (int)delai.TotalMilliseconds;
             client.Connect(IPAddress.Loopback, Port);

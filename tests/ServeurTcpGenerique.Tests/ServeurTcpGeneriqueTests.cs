@@ -25,6 +25,8 @@ namespace Chap9.Tests {
             try {
                 using var serveur = new Serveur(((IPEndPoint)occupe.LocalEndpoint).Port.ToString());
                 serveur.Attendre("l'erreur suivante s'est produite");
+                Assert.True(serveur.Fini());
+                Assert.Equal(3, serveur.Processus.ExitCode);
             }
             finally {
                 occupe.Stop();
@@ -42,6 +44,18 @@ namespace Chap9.Tests {
             serveur.Attendre("client 1 : [bonjour]");
             serveur.Attendre("client 1 : [Au revoir]");
             Serveur.Jusqua(() => serveur.Journal(nom) == "<-- [bonjour]\n<-- [Au revoir]\n", "journal de " + nom);
+            // un journal impossible à créer refuse ce client seul
+            int port = Serveur.PortLibre();
+            Directory.CreateDirectory(Path.Combine(serveur.Dossier, nom.Remove(nom.LastIndexOf('-') + 1) + port + ".txt"));
+            using var refuse = new TcpClient(new IPEndPoint(IPAddress.Loopback, port)) { ReceiveTimeout = 10000 };
+            refuse.Connect(IPAddress.Loopback, serveur.Port);
+            serveur.Attendre("l'erreur suivante s'est produite");
+            Assert.Null(Lecteur(refuse).ReadLine());
+            // 127.0.0.2 n'a pas de nom ici : le client est servi sous son adresse
+            var (sansNom, nomSansNom) = serveur.Connecter(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0));
+            new StreamWriter(sansNom.GetStream()) { AutoFlush = true }.WriteLine("salut");
+            serveur.Attendre("client 2 : [salut]");
+            Serveur.Jusqua(() => serveur.Journal(nomSansNom) == "<-- [salut]\n", "journal de " + nomSansNom);
         }
 
         [Fact]
@@ -103,6 +117,12 @@ namespace Chap9.Tests {
             Assert.Null(Lecteur(second).ReadLine());
             Assert.True(serveur.Fini());
             Assert.Equal(0, serveur.Processus.ExitCode);
+            // la fin de l'entrée vaut quit
+            using var autre = Serveur.Lancer();
+            autre.Processus.StandardInput.Close();
+            autre.Attendre("fin du service");
+            Assert.True(autre.Fini());
+            Assert.Equal(0, autre.Processus.ExitCode);
         }
 
         [Fact]
