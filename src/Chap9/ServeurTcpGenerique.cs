@@ -151,8 +151,8 @@ namespace Chap9 {
             Help();
             // expression regulière commande
             Regex regexCommande = new Regex(@"^\s*(\S+)");
-            bool quitTroubleShoot = false;
-            while (!quitTroubleShoot) {
+            bool quitter = false;
+            while (!quitter) {
                 // message d'échange 
                 Console.Write("user : ");
                 // fin de l'entrée (Ctrl-D) : comme quit
