@@ -189,7 +189,7 @@ namespace Chap9 {
         // méthode utilisé pour quitter l'application - toutes les connexions sont coupées et
         // le logs sont clos
         private static void Quit(ListOfClients listOfClients) {
-            // première entrée dans __listOfClients
+            // première entrée dans listOfClients
             object verrou = listOfClients.Verrou;
             Monitor.Enter(verrou);
             try {
@@ -258,7 +258,7 @@ namespace Chap9 {
             if (listOfClients.Clients.Count == 0) {
                 Console.WriteLine("server : la liste des clients est vide...");
                 return;
-            };
+            }
 
             // entrée dans la section verrou
             object verrou = listOfClients.Verrou;
